@@ -1,0 +1,5 @@
+using System.Net.Sockets;
+
+namespace Zaldatro.Ts3VerificationHelper;
+
+internal sealed record ClientIdentity(string ServerName, string Nickname, string Uuid);
