@@ -18,9 +18,9 @@ internal static class ClientQueryClient
     {
         try
         {
-            foreach (var line in File.ReadLines(configFile))
-                if (line.Trim().StartsWith("api_key=", StringComparison.OrdinalIgnoreCase))
-                    return line.Trim()["api_key=".Length..].Trim();
+            foreach (var line in File.ReadLines(configFile).Select(line => line.Trim()))
+                if (line.StartsWith("api_key=", StringComparison.OrdinalIgnoreCase))
+                    return line["api_key=".Length..].Trim();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { }
         return "";
