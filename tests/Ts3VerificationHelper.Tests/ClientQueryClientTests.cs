@@ -37,7 +37,7 @@ public sealed class ClientQueryClientTests
         var port = client.Port;
         client.Dispose();
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ClientQueryClient.ReadCurrentIdentityAsync(ApiKey, port));
-        Assert.Contains($"Port {port}", refused.Message);
+        Assert.Contains($"Keine Verbindung zum TS3-Client auf Port {port}", refused.Message);
 
         // A peer that accepts and never answers must not hang the poll.
         var silent = new TcpListener(IPAddress.Loopback, 0);
