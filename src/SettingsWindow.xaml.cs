@@ -102,8 +102,7 @@ public partial class SettingsWindow : Window
 
     private void Reset_Click(object sender, RoutedEventArgs e)
     {
-        // Reset saves immediately, unlike edits, which need Speichern; the TrySave result is not
-        // checked here.
+        // Reset saves immediately, unlike edits, which need Speichern.
         var fresh = AppSettings.CreateDefaults();
         Show(fresh);
         _settings.ClientDirectory = fresh.ClientDirectory;
@@ -115,7 +114,12 @@ public partial class SettingsWindow : Window
         _settings.StartInTray = fresh.StartInTray;
         _settings.CloseToTray = fresh.CloseToTray;
         _settings.ApplyAutostart();
-        _settings.TrySave();
+        if (!_settings.TrySave())
+        {
+            SetMessage("Die Einstellungen konnten nicht gespeichert werden.", isError: true);
+            return;
+        }
+
         Saved = true;
         SetMessage("Alle Einstellungen wurden auf Standard zurückgesetzt.", isError: false);
     }
