@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace Zaldatro.Ts3VerificationHelper;
 
 internal sealed record ClientIdentity(string ServerName, string Nickname, string Uuid);
