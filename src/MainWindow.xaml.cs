@@ -115,8 +115,8 @@ public partial class MainWindow : Window
 
     private void SettingsButton_Click(object sender, RoutedEventArgs e)
     {
-        var settings = new SettingsWindow(_settings) { Owner = this };
-        settings.ShowDialog();
+        var settingsWindow = new SettingsWindow(_settings) { Owner = this };
+        settingsWindow.ShowDialog();
         // Refresh at once so new port or key settings take effect without waiting for the next
         // tick.
         _ = RefreshClientAsync();

@@ -22,10 +22,10 @@ public partial class SettingsWindow : Window
         _settings = settings;
         InitializeComponent();
         // Fills the inputs from the shared AppSettings instance that MainWindow also reads.
-        Show(settings);
+        ShowValues(settings);
     }
 
-    private void Show(AppSettings values)
+    private void ShowValues(AppSettings values)
     {
         ClientDirectoryInput.Text = values.ClientDirectory;
         ConfigFileInput.Text = values.QueryConfigFile;
@@ -104,7 +104,7 @@ public partial class SettingsWindow : Window
     {
         // Reset saves immediately, unlike edits, which need Speichern.
         var fresh = AppSettings.CreateDefaults();
-        Show(fresh);
+        ShowValues(fresh);
         _settings.ClientDirectory = fresh.ClientDirectory;
         _settings.QueryConfigFile = fresh.QueryConfigFile;
         _settings.ApiKey = fresh.ApiKey;
